@@ -325,8 +325,8 @@ namespace LicMan {
         System.Net.WebProxy wp = new System.Net.WebProxy(Program.Proxy.Address, Program.Proxy.Port);
         wp.BypassProxyOnLocal = Program.Proxy.Bypass;
         if (!string.IsNullOrEmpty(Program.Proxy.User)) {
-          wp.Credentials = new System.Net.NetworkCredential(Program.Proxy.User, Program.Proxy.Password);
           wp.UseDefaultCredentials = false;
+          wp.Credentials = new System.Net.NetworkCredential(Program.Proxy.User, Program.Proxy.Password);
         } else {
           wp.UseDefaultCredentials = true;
         }
