@@ -31,8 +31,7 @@ namespace LicMan {
           //not enougth rights
         }
       }
-      bool act = HKLMAcc;
-      if (!act) {
+      if (!HKLMAcc) {
         MessageBox.Show("You have not enough rights to use the License Manager application", "Product Activation Manager");
       } else {
         if (argv != null && argv.Length > 0) {
